@@ -34,6 +34,62 @@ namespace plugins
 
         public void LinxEnviarLoteRpsSincrono(nfsetipos.LinxEnviarLoteRpsEnvio envio, String url, System.Security.Cryptography.X509Certificates.X509Certificate2 certificado, int tentativas, int intervalo, ref String resposta)
         {
+            Log.WriteLine("plugin_rlz_primavera_do_Leste LinxEnviarLoteRpsSincrono " + VERSAO);
+            nfse_rlz_primavera_do_Leste.EnviarLoteRpsSincronoEnvio enviar = ConverteEnviarLoteRpsSincronoEnvio(envio);
+            System.IO.Stream ms = new System.IO.MemoryStream(512000);
+            System.Xml.Serialization.XmlSerializer serializador = new System.Xml.Serialization.XmlSerializer(typeof(nfse_rlz_primavera_do_Leste.EnviarLoteRpsSincronoEnvio));
+            serializador.Serialize(ms, enviar);
+
+            ms.Seek(0, System.IO.SeekOrigin.Begin);
+            byte[] bytes = new byte[ms.Length];
+            ms.Read(bytes, 0, (int)ms.Length);
+            string enviado = RemoverAtributosXSDeXSI(Encoding.UTF8.GetString(bytes));
+
+            Log.WriteLine("ENVIO convertido\r\n" + enviado);
+
+            System.Xml.XmlDocument doc = new System.Xml.XmlDocument();
+            doc.LoadXml(enviado);
+            ValidadorXml.ValidaXML("http://www.abrasf.org.br/nfse.xsd", "nfse_rlz_primavera_do_Leste.xsd", doc);
+
+            proxy.NfseWSService ws = new proxy.NfseWSService();
+            ws.Url = url;
+            System.Net.ServicePointManager.Expect100Continue = false;
+            System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Ssl3 | System.Net.SecurityProtocolType.Tls | System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls12;
+            System.Net.ServicePointManager.ServerCertificateValidationCallback = ValidaCertificado;
+            if (url.StartsWith("https"))
+            {
+                ws.ClientCertificates.Add(certificado);
+            }
+            string resp;
+            for (int tentativa = 1; ; tentativa++)
+            {
+                try
+                {
+                    resp = ws.RecepcionarLoteRpsSincrono(CABECALHO, enviado);
+                    break;
+                }
+                catch (Exception e)
+                {
+                    Log.WriteLine("Tentativa " + tentativa + " falhou: " + e.Message);
+                    if (tentativa >= tentativas)
+                        throw;
+                    System.Threading.Thread.Sleep(intervalo);
+                }
+            }
+            Log.WriteLine("RESPOSTA\r\n" + resp);
+            try
+            {
+                resposta = ConverteEnviarLoteRpsResposta(resp, enviar.LoteRps.NumeroLote);
+            }
+            catch (Exception e)
+            {
+                nfsecomum.Log.WriteLine("Nota com erro: " + e.Message);
+                resposta = "<EnviarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\">"
+                         + "<ListaMensagemRetorno><MensagemRetorno><Codigo>E99</Codigo>"
+                         + "<Mensagem>" + e.ToString() + "</Mensagem>"
+                         + "<Correcao>Verficiar Log do integrador para identificar erro.</Correcao></MensagemRetorno></ListaMensagemRetorno>"
+                         + "</EnviarLoteRpsResposta>";
+            }
         }
 
 
