@@ -51,8 +51,7 @@ namespace rlz_webservice
                 XElement pedido = XDocument.Load(contexto.Request.InputStream).Root.Element(Soap + "Body").Elements().First();
                 string operacao = pedido.Name.LocalName.Replace("Request", "");
                 XElement dados = XElement.Parse(pedido.Elements().First(e => e.Name.LocalName == "nfseDadosMsg").Value);
-                XElement saida;
-                lock (lotes) saida = Responder(operacao, dados);
+                XElement saida = Responder(operacao, dados);
                 corpo = new XElement(Ws + (operacao + "Response"), new XElement(Ws + "outputXML", saida.ToString(SaveOptions.DisableFormatting)));
             }
             catch (Exception e)
