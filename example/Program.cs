@@ -18,13 +18,13 @@ namespace example
             {
                 Assembly dll = Assembly.LoadFrom(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "plugin_rlz_primavera_do_Leste.dll"));
                 IPluginSolucao plugin = (IPluginSolucao)Activator.CreateInstance(dll.GetTypes().First(t => typeof(IPluginSolucao).IsAssignableFrom(t)));
-                string resposta = "", homologacao = "";
+                string resposta = "", producao = "", homologacao = "";
                 if (args[0] == "versao")
                 {
                     plugin.Versao(ref resposta);
                     Console.WriteLine("Versao: " + resposta);
-                    plugin.RetornaURLs(ref resposta, ref homologacao);
-                    Console.WriteLine("Producao: " + resposta + Environment.NewLine + "Homologacao: " + homologacao);
+                    plugin.RetornaURLs(ref producao, ref homologacao);
+                    Console.WriteLine("Producao: " + producao + Environment.NewLine + "Homologacao: " + homologacao);
                     return 0;
                 }
                 string url = args[2];

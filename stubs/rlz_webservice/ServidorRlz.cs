@@ -129,8 +129,7 @@ namespace rlz_webservice
         // An RPS is known by its Prestador and its IdentificacaoRps, in a declaration or in a query.
         static string ChaveRps(XElement elemento)
         {
-            XElement identificacao = elemento.Descendants(Nfse + "IdentificacaoRps").First();
-            return CpfCnpj(elemento) + "|" + string.Join("|", identificacao.Elements().Select(e => e.Value));
+            return CpfCnpj(elemento) + "|" + DescreveRps(elemento);
         }
 
         static string DescreveRps(XElement elemento)
