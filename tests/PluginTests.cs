@@ -149,9 +149,9 @@ namespace tests
         {
             string resposta = "";
             plugin.LinxConsultarLoteRps(ConsultaLote("99"), url, null, ref resposta);
-            Assert.Contains("<Situacao>3</Situacao><ListaMensagemRetorno><MensagemRetorno><Codigo>E92</Codigo>", resposta);
+            Assert.Contains("<Situacao>3</Situacao><ListaMensagemRetorno><MensagemRetorno><Codigo>E92</Codigo><Mensagem>Lote não encontrado para o Protocolo 99 e o Prestador informado.</Mensagem></MensagemRetorno>", resposta);
             plugin.LinxConsultarNfseRps(ConsultaRps(1), url, null, ref resposta);
-            Assert.Contains("<ListaMensagemRetorno><MensagemRetorno><Codigo>E93</Codigo>", resposta);
+            Assert.Contains("<ListaMensagemRetorno><MensagemRetorno><Codigo>E93</Codigo><Mensagem>RPS não encontrado: Numero 1, Serie A, Tipo 1.</Mensagem></MensagemRetorno>", resposta);
             Assert.DoesNotContain("CompNfse", resposta);
         }
 
@@ -205,7 +205,7 @@ namespace tests
         {
             Assert.Equal(rlz.tsItemListaServico.Item0107, conversor.RetornaItemListaServico("0107"));
             Assert.Equal(rlz.tsItemListaServico.Item0107, conversor.RetornaItemListaServico("01.07"));
-            Assert.Equal(rlz.tsItemListaServico.Item0101, conversor.RetornaItemListaServico("99.99"));
+            Assert.Throws<ArgumentException>(() => conversor.RetornaItemListaServico("99.99"));
         }
 
         [Fact]

@@ -151,7 +151,7 @@ namespace plugins
                     foreach (System.Xml.XmlNode n in lmi)
                     {
                         resp += "<MensagemRetorno>" + "<Codigo>" + n.ChildNodes.Item(0).InnerText + "</Codigo>" + "<Mensagem>" + n.ChildNodes.Item(1).InnerText + "</Mensagem>";
-                        if (n.ChildNodes.Item(2).InnerText != "")
+                        if (n.ChildNodes.Item(2) != null && n.ChildNodes.Item(2).InnerText != "")
                             resp += "<Correcao>" + n.ChildNodes.Item(2).InnerText + "</Correcao>";
                         resp += "</MensagemRetorno>";
                     }
@@ -216,7 +216,7 @@ namespace plugins
                     foreach (System.Xml.XmlNode n in l)
                     {
                         resposta += "<MensagemRetorno>" + "<Codigo>" + n.ChildNodes.Item(0).InnerText + "</Codigo>" + "<Mensagem>" + n.ChildNodes.Item(1).InnerText + "</Mensagem>";
-                        if (n.ChildNodes.Item(2).InnerText != "")
+                        if (n.ChildNodes.Item(2) != null && n.ChildNodes.Item(2).InnerText != "")
                             resposta += "<Correcao>" + n.ChildNodes.Item(2).InnerText + "</Correcao>";
                         resposta += "</MensagemRetorno>";
                     }
@@ -733,7 +733,7 @@ namespace plugins
                 case "38.01": return nfse_rlz_primavera_do_Leste.tsItemListaServico.Item3801;
                 case "39.01": return nfse_rlz_primavera_do_Leste.tsItemListaServico.Item3901;
                 case "40.01": return nfse_rlz_primavera_do_Leste.tsItemListaServico.Item4001;
-                default: return nfse_rlz_primavera_do_Leste.tsItemListaServico.Item0101;
+                default: throw new ArgumentException("ItemListaServico não encontrado na lista de serviços: " + item);
             }
         }
 

@@ -76,13 +76,13 @@ namespace rlz_webservice
                     if (lotes.TryGetValue(dados.Element(Nfse + "Protocolo").Value + "|" + CpfCnpj(dados), out lote))
                         return new XElement(Nfse + "ConsultarLoteRpsResposta", new XElement(Nfse + "Situacao", 4), new XElement(Nfse + "ListaNfse", lote));
                     return new XElement(Nfse + "ConsultarLoteRpsResposta", new XElement(Nfse + "ListaMensagemRetorno",
-                        Mensagem("E92", "Lote não encontrado para o Protocolo " + dados.Element(Nfse + "Protocolo").Value + " e o Prestador informado.", "Informe o Protocolo recebido no envio do lote.")));
+                        Mensagem("E92", "Lote não encontrado para o Protocolo " + dados.Element(Nfse + "Protocolo").Value + " e o Prestador informado.", null)));
                 case "ConsultarNfsePorRps":
                     XElement compNfse;
                     if (rpsRecebidos.TryGetValue(ChaveRps(dados), out compNfse))
                         return new XElement(Nfse + "ConsultarNfseRpsResposta", compNfse);
                     return new XElement(Nfse + "ConsultarNfseRpsResposta", new XElement(Nfse + "ListaMensagemRetorno",
-                        Mensagem("E93", "RPS não encontrado: " + DescreveRps(dados) + ".", "Informe a identificação de um RPS já enviado pelo Prestador.")));
+                        Mensagem("E93", "RPS não encontrado: " + DescreveRps(dados) + ".", null)));
                 default:
                     throw new NotSupportedException("Operação não atendida: " + operacao);
             }
@@ -117,7 +117,7 @@ namespace rlz_webservice
 
         static XElement Mensagem(string codigo, string mensagem, string correcao)
         {
-            return new XElement(Nfse + "MensagemRetorno", new XElement(Nfse + "Codigo", codigo), new XElement(Nfse + "Mensagem", mensagem), new XElement(Nfse + "Correcao", correcao));
+            return new XElement(Nfse + "MensagemRetorno", new XElement(Nfse + "Codigo", codigo), new XElement(Nfse + "Mensagem", mensagem), correcao == null ? null : new XElement(Nfse + "Correcao", correcao));
         }
 
         // The CpfCnpj of the element itself or of its Prestador.
