@@ -246,7 +246,7 @@ namespace plugins
             dest.LoteRps.versao = "2.03";
             dest.LoteRps.NumeroLote = orig.EnviarLoteRpsEnvio.LoteRps.NumeroLote;
             dest.LoteRps.CpfCnpj = new nfse_rlz_primavera_do_Leste.tcCpfCnpj();
-            dest.LoteRps.CpfCnpj.ItemElementName = (nfse_rlz_primavera_do_Leste.ItemChoiceType)(orig.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.ItemElementName == nfsetipos.ItemChoiceType.Cnpj ? 0 : 1);
+            dest.LoteRps.CpfCnpj.ItemElementName = orig.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.ItemElementName == nfsetipos.ItemChoiceType.Cnpj ? nfse_rlz_primavera_do_Leste.ItemChoiceType.Cnpj : nfse_rlz_primavera_do_Leste.ItemChoiceType.Cpf;
             dest.LoteRps.CpfCnpj.Item = orig.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item;
             dest.LoteRps.InscricaoMunicipal = orig.EnviarLoteRpsEnvio.LoteRps.InscricaoMunicipal;
             dest.LoteRps.QuantidadeRps = orig.EnviarLoteRpsEnvio.LoteRps.QuantidadeRps;
@@ -327,7 +327,7 @@ namespace plugins
 
                 idps.Prestador = new nfse_rlz_primavera_do_Leste.tcIdentificacaoPrestador();
                 idps.Prestador.CpfCnpj = new nfse_rlz_primavera_do_Leste.tcCpfCnpj();
-                idps.Prestador.CpfCnpj.ItemElementName = (nfse_rlz_primavera_do_Leste.ItemChoiceType)(idps0.Prestador.CpfCnpj.ItemElementName == nfsetipos.ItemChoiceType.Cnpj ? 0 : 1);
+                idps.Prestador.CpfCnpj.ItemElementName = idps0.Prestador.CpfCnpj.ItemElementName == nfsetipos.ItemChoiceType.Cnpj ? nfse_rlz_primavera_do_Leste.ItemChoiceType.Cnpj : nfse_rlz_primavera_do_Leste.ItemChoiceType.Cpf;
                 idps.Prestador.CpfCnpj.Item = idps0.Prestador.CpfCnpj.Item;
                 idps.Prestador.InscricaoMunicipal = idps0.Prestador.InscricaoMunicipal;
                 if (servico0.ExigibilidadeISS == 4)
@@ -348,7 +348,7 @@ namespace plugins
                         if (tomador0.IdentificacaoTomador.CpfCnpj != null)
                         {
                             tomador.IdentificacaoTomador.CpfCnpj = new nfse_rlz_primavera_do_Leste.tcCpfCnpj();
-                            tomador.IdentificacaoTomador.CpfCnpj.ItemElementName = (nfse_rlz_primavera_do_Leste.ItemChoiceType)(tomador0.IdentificacaoTomador.CpfCnpj.ItemElementName == nfsetipos.ItemChoiceType.Cnpj ? 0 : 1);
+                            tomador.IdentificacaoTomador.CpfCnpj.ItemElementName = tomador0.IdentificacaoTomador.CpfCnpj.ItemElementName == nfsetipos.ItemChoiceType.Cnpj ? nfse_rlz_primavera_do_Leste.ItemChoiceType.Cnpj : nfse_rlz_primavera_do_Leste.ItemChoiceType.Cpf;
                             tomador.IdentificacaoTomador.CpfCnpj.Item = tomador0.IdentificacaoTomador.CpfCnpj.Item;
                         }
                         tomador.IdentificacaoTomador.InscricaoMunicipal = tomador0.IdentificacaoTomador.InscricaoMunicipal;
@@ -388,7 +388,7 @@ namespace plugins
             nfse_rlz_primavera_do_Leste.ConsultarLoteRpsEnvio dest = new nfse_rlz_primavera_do_Leste.ConsultarLoteRpsEnvio();
             dest.Prestador = new nfse_rlz_primavera_do_Leste.tcIdentificacaoPrestador();
             dest.Prestador.CpfCnpj = new nfse_rlz_primavera_do_Leste.tcCpfCnpj();
-            dest.Prestador.CpfCnpj.ItemElementName = (nfse_rlz_primavera_do_Leste.ItemChoiceType)(orig.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.ItemElementName == nfsetipos.ItemChoiceType.Cnpj ? 0 : 1);
+            dest.Prestador.CpfCnpj.ItemElementName = orig.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.ItemElementName == nfsetipos.ItemChoiceType.Cnpj ? nfse_rlz_primavera_do_Leste.ItemChoiceType.Cnpj : nfse_rlz_primavera_do_Leste.ItemChoiceType.Cpf;
             dest.Prestador.CpfCnpj.Item = orig.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item;
             dest.Prestador.InscricaoMunicipal = orig.ConsultarLoteRpsEnvio.Prestador.InscricaoMunicipal;
             dest.Protocolo = orig.ConsultarLoteRpsEnvio.Protocolo;
@@ -400,7 +400,7 @@ namespace plugins
             nfse_rlz_primavera_do_Leste.ConsultarNfseRpsEnvio dest = new nfse_rlz_primavera_do_Leste.ConsultarNfseRpsEnvio();
             dest.Prestador = new nfse_rlz_primavera_do_Leste.tcIdentificacaoPrestador();
             dest.Prestador.CpfCnpj = new nfse_rlz_primavera_do_Leste.tcCpfCnpj();
-            dest.Prestador.CpfCnpj.ItemElementName = (nfse_rlz_primavera_do_Leste.ItemChoiceType)(orig.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.ItemElementName == nfsetipos.ItemChoiceType.Cnpj ? 0 : 1);
+            dest.Prestador.CpfCnpj.ItemElementName = orig.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.ItemElementName == nfsetipos.ItemChoiceType.Cnpj ? nfse_rlz_primavera_do_Leste.ItemChoiceType.Cnpj : nfse_rlz_primavera_do_Leste.ItemChoiceType.Cpf;
             dest.Prestador.CpfCnpj.Item = orig.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.Item;
             dest.Prestador.InscricaoMunicipal = orig.ConsultarNfseRpsEnvio.Prestador.InscricaoMunicipal;
             dest.IdentificacaoRps = new nfse_rlz_primavera_do_Leste.tcIdentificacaoRps();
@@ -417,7 +417,7 @@ namespace plugins
             nfse_rlz_primavera_do_Leste.ConsultarNfseFaixaEnvio dest = new nfse_rlz_primavera_do_Leste.ConsultarNfseFaixaEnvio();
             dest.Prestador = new nfse_rlz_primavera_do_Leste.tcIdentificacaoPrestador();
             dest.Prestador.CpfCnpj = new nfse_rlz_primavera_do_Leste.tcCpfCnpj();
-            dest.Prestador.CpfCnpj.ItemElementName = (nfse_rlz_primavera_do_Leste.ItemChoiceType)(orig.ConsultarNfseFaixaEnvio.Prestador.CpfCnpj.ItemElementName == nfsetipos.ItemChoiceType.Cnpj ? 0 : 1);
+            dest.Prestador.CpfCnpj.ItemElementName = orig.ConsultarNfseFaixaEnvio.Prestador.CpfCnpj.ItemElementName == nfsetipos.ItemChoiceType.Cnpj ? nfse_rlz_primavera_do_Leste.ItemChoiceType.Cnpj : nfse_rlz_primavera_do_Leste.ItemChoiceType.Cpf;
             dest.Prestador.CpfCnpj.Item = orig.ConsultarNfseFaixaEnvio.Prestador.CpfCnpj.Item;
             dest.Prestador.InscricaoMunicipal = orig.ConsultarNfseFaixaEnvio.Prestador.InscricaoMunicipal;
             dest.Faixa = new nfse_rlz_primavera_do_Leste.ConsultarNfseFaixaEnvioFaixa();
@@ -435,7 +435,7 @@ namespace plugins
             dest.Pedido.InfPedidoCancelamento.Id = orig.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.Id;
             dest.Pedido.InfPedidoCancelamento.IdentificacaoNfse = new nfse_rlz_primavera_do_Leste.tcIdentificacaoNfse();
             dest.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj = new nfse_rlz_primavera_do_Leste.tcCpfCnpj();
-            dest.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.ItemElementName = (nfse_rlz_primavera_do_Leste.ItemChoiceType)(orig.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.ItemElementName == nfsetipos.ItemChoiceType.Cnpj ? 0 : 1);
+            dest.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.ItemElementName = orig.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.ItemElementName == nfsetipos.ItemChoiceType.Cnpj ? nfse_rlz_primavera_do_Leste.ItemChoiceType.Cnpj : nfse_rlz_primavera_do_Leste.ItemChoiceType.Cpf;
             dest.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.Item = orig.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.Item;
             dest.Pedido.InfPedidoCancelamento.IdentificacaoNfse.InscricaoMunicipal = orig.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.InscricaoMunicipal;
             dest.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero = Funcoes.FunGenericas.retornaNumeroNfse(orig.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero);
